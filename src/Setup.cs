@@ -179,7 +179,7 @@ namespace MultistreamSetup
 
         // Copies in this session only; a copy whose path can't be read is
         // assumed to be ours.
-        static string ExePath(Process p)
+        internal static string ExePath(Process p)
         {
             try { return p.MainModule?.FileName; }
             catch { return null; }
@@ -533,5 +533,18 @@ namespace MultistreamSetup
             catch { }
             return r.ToString();
         }
+    }
+
+    // An install already on this PC: its folder and the version it says it is.
+    public class Existing
+    {
+        public string Dir { get; set; }
+        public string Version { get; set; }
+    }
+
+    // A failure whose message is meant for the user.
+    public class SetupException : Exception
+    {
+        public SetupException(string message) : base(message) { }
     }
 }
