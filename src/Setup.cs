@@ -247,9 +247,9 @@ namespace MultistreamSetup
         public static bool HasDesktopShortcut(string dir)
         {
             string t = ShortcutTarget(DesktopShortcut);
-            // Prefix match on the target, so a shortcut into a sibling folder sharing the prefix
-            // also counts.
-            return t != null && t.StartsWith(dir, StringComparison.OrdinalIgnoreCase);
+            // The target must lie inside dir, so a shortcut into a sibling folder sharing the prefix
+            // doesn't count.
+            return t != null && Inside(t, dir);
         }
 
         static string DesktopShortcut => Path.Combine(
