@@ -175,7 +175,7 @@ namespace MultistreamSetup
             Setup.Log("adding the plugin " + Setup.Version + " to " + PluginDir);
             if (!Setup.HasPayload) throw new SetupException("This installer has no app inside it (it's a test build). Download Multistream again from streaming-app.example.");
 
-            report.Invoke(0.01, "Getting ready");
+            report(0.01, "Getting ready");
             // The plugin's own installer is written to a work folder and run from there.
             string work = Path.Combine(Path.GetTempPath(), "MultistreamSetup-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.CreateDirectory(work);
@@ -186,14 +186,14 @@ namespace MultistreamSetup
                 using (var o = File.Create(exe))
                     s.CopyTo(o);
 
-                report.Invoke(0.1, "Adding the plugin to OBS");
+                report(0.1, "Adding the plugin to OBS");
                 RunElevated(exe, "/S /D=" + PluginDir);
 
                 // Each portable copy gets the plugin as OBS lays it out there.
                 for (int i = 0; i < copies.Count; i++)
                 {
                     var c = copies[i];
-                    report.Invoke(0.6 + 0.35 * i / copies.Count, "Adding the plugin to portable OBS");
+                    report(0.6 + 0.35 * i / copies.Count, "Adding the plugin to portable OBS");
                     try
                     {
                         CopyFolder(Path.Combine(PluginDir, "bin", "64bit"), Path.Combine(c.Root, "obs-plugins", "64bit"));
@@ -205,7 +205,7 @@ namespace MultistreamSetup
                         throw new SetupException("The plugin couldn't be added to the portable OBS in " + c.Root + ". Close that OBS, then try again.");
                     }
                 }
-                report.Invoke(1, "Done");
+                report(1, "Done");
                 Setup.Log("added to OBS");
             }
             finally { try { Directory.Delete(work, true); } catch { } }

@@ -383,7 +383,7 @@ namespace MultistreamSetup
             Log("installing " + Version + " to " + dir);
             if (!HasPayload) throw new SetupException("This installer has no app inside it (it's a test build). Download Multistream again from streaming-app.example.");
 
-            report.Invoke(0.01, "Getting ready");
+            report(0.01, "Getting ready");
             CheckFolder(dir);
 
             // The app's own installer is written to a work folder and run silently.
@@ -403,7 +403,7 @@ namespace MultistreamSetup
                         copied += n;
                         // Extraction fills 0.01..0.08; Math.Max guards a zero-length stream
                         // against division by zero.
-                        report.Invoke(0.01 + 0.07 * copied / Math.Max(1, s.Length), "Getting ready");
+                        report(0.01 + 0.07 * copied / Math.Max(1, s.Length), "Getting ready");
                     }
                 }
 
@@ -439,7 +439,7 @@ namespace MultistreamSetup
                         shown = Math.Max(shown, partial);
                         // Copying maps to 0.08..0.94 of the bar; 0.01..0.08 went to extracting the
                         // payload, and 0.96 and 1 are set after the child exits.
-                        report.Invoke(0.08 + 0.86 * shown,
+                        report(0.08 + 0.86 * shown,
                             shown < 0.9 ? "Copying files" : "Adding shortcuts");
                     }
                     Log(string.Format("app installer exit code {0}", p.ExitCode));
@@ -454,7 +454,7 @@ namespace MultistreamSetup
                 if (!File.Exists(Path.Combine(dir, ExeName)))
                     throw new SetupException("The install finished, but Multistream.exe isn't in the folder. Your antivirus may have moved it: check its quarantine, then try again.");
 
-                report.Invoke(0.96, "Finishing up");
+                report(0.96, "Finishing up");
                 // The shortcut is touched only when the wish and the current state differ, and a
                 // shortcut pointing elsewhere is never deleted.
                 if (!desktopShortcut && HasDesktopShortcut(dir))
@@ -465,7 +465,7 @@ namespace MultistreamSetup
                 {
                     try { CreateDesktopShortcut(dir); } catch (Exception e) { Log("adding the desktop shortcut: " + e.Message); }
                 }
-                report.Invoke(1, "Done");
+                report(1, "Done");
                 Log("installed");
             }
             finally { try { Directory.Delete(work, true); } catch { } }
