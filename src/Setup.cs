@@ -492,7 +492,7 @@ namespace MultistreamSetup
             {
                 var existing = FindExisting();
                 string chosen = string.IsNullOrWhiteSpace(dir)
-                    ? (existing != null ? existing.Dir : null) ?? DefaultDir
+                    ? existing?.Dir ?? DefaultDir
                     : Path.GetFullPath(dir.Trim().Trim('"'));
                 CloseRunningCopies(chosen);
                 // A fresh silent install gets a shortcut; an update keeps one only if it already
